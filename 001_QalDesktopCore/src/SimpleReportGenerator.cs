@@ -21,8 +21,8 @@ public sealed class SimpleReportGenerator
     [
         "visual", "layout", "sobrep", "invad", "rodapé", "rodape", "footer", "overlap",
         "alinh", "responsiv", "mobile", "preto", "branco", "claro", "escuro", "dark mode",
-        "light mode", "cor", "cores", "fundo", "background", "borda", "fonte", "contraste",
-        "ícone", "icone", "tema", "theme", "padding", "margin", "margem", "largura", "altura"
+        "light mode", "fundo", "background", "borda", "fonte", "contraste",
+        "ícone", "icone", "theme", "padding", "margin", "margem", "largura", "altura"
     ];
 
     public SimpleReport Generate(string description, CaptureContext context, bool hasScreenshot)
@@ -205,10 +205,10 @@ public sealed class SimpleReportGenerator
     private static bool IsVisual(string text)
     {
         var lowered = text.ToLowerInvariant();
-        // "ui" and "ux" count only as whole tokens, so "build" or "quick" do not match, while "UI
-        // quebrada" does. The other visual terms match anywhere as substrings, so "cor" also
-        // matches "corrigir" or "acordo" and marks those reports visual.
-        return Regex.IsMatch(lowered, @"(^|[^a-z0-9])(ui|ux)([^a-z0-9]|$)") || VisualTerms.Any(lowered.Contains);
+        // "ui", "ux", "cor", "cores" and "tema" count only as whole tokens, so "build", "ocorre",
+        // "acordo" or "sistema" do not match, while "UI quebrada" or "a cor do botão" does. The
+        // other visual terms are stems and match anywhere as substrings.
+        return Regex.IsMatch(lowered, @"(^|[^a-z0-9])(ui|ux|cor|cores|tema)([^a-z0-9]|$)") || VisualTerms.Any(lowered.Contains);
     }
 
     private static bool IsImprovement(string text) =>
