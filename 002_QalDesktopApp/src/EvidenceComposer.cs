@@ -36,11 +36,13 @@ internal static class EvidenceComposer
             drawing.DrawRectangle(null, inner, rect);
         }
 
+        // Rendered at 96 DPI, where one drawing unit is one pixel, so the pixel-sized drawing above
+        // fills the bitmap exactly whatever the capture's DPI.
         var output = new RenderTargetBitmap(
             clean.PixelWidth,
             clean.PixelHeight,
-            clean.DpiX,
-            clean.DpiY,
+            96,
+            96,
             PixelFormats.Pbgra32);
         output.Render(visual);
         // Frozen so the bitmap can be used from other threads.

@@ -502,8 +502,13 @@ public partial class OverlayWindow
     {
         if (WindowState == WindowState.Minimized)
         {
-            reviewWasVisible = reviewWindow?.IsVisible == true;
-            settingsWasVisible = settingsWindow?.IsVisible == true;
+            // While collapsed the side windows are already hidden; the state recorded by the
+            // collapse is kept for the expand.
+            if (!collapsed)
+            {
+                reviewWasVisible = reviewWindow?.IsVisible == true;
+                settingsWasVisible = settingsWindow?.IsVisible == true;
+            }
             reviewWindow?.Hide();
             settingsWindow?.Hide();
         }

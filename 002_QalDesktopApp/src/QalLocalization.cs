@@ -63,9 +63,10 @@ internal static class QalLocalization
     /// <summary>
     /// Recurses the logical tree only, so elements created later or reachable only through
     /// templates keep their text until Apply runs again on them. Only plain string content and
-    /// tooltips are touched; non-string Content is left alone.
+    /// tooltips are touched; non-string Content is left alone. A TextBlock with inlines keeps them,
+    /// its runs are translated one by one, and values are set as current values so bindings stay.
     /// </summary>
-    public static void Apply(DependencyObject root) { if (root is Window w) w.Title = Translate(w.Title); if (root is TextBlock t && !string.IsNullOrEmpty(t.Text)) t.Text=Translate(t.Text); if (root is Run r && !string.IsNullOrEmpty(r.Text)) r.Text=Translate(r.Text); if (root is ContentControl c && c.Content is string s) c.Content=Translate(s); if (root is FrameworkElement f && f.ToolTip is string tip) f.ToolTip=Translate(tip); foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>()) Apply(child); }
+    public static void Apply(DependencyObject root) { if (root is Window w) w.SetCurrentValue(Window.TitleProperty, Translate(w.Title)); if (root is TextBlock t && !string.IsNullOrEmpty(t.Text) && !LogicalTreeHelper.GetChildren(t).OfType<Inline>().Any()) t.SetCurrentValue(TextBlock.TextProperty, Translate(t.Text)); if (root is Run r && !string.IsNullOrEmpty(r.Text)) r.SetCurrentValue(Run.TextProperty, Translate(r.Text)); if (root is ContentControl c && c.Content is string s) c.SetCurrentValue(ContentControl.ContentProperty, Translate(s)); if (root is FrameworkElement f && f.ToolTip is string tip) f.SetCurrentValue(FrameworkElement.ToolTipProperty, Translate(tip)); foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>()) Apply(child); }
     /// <summary>
     /// Matches either language, so Apply can be re-run after a language switch and flip
     /// already-translated text back. Unknown strings pass through unchanged, which keeps the layer

@@ -223,7 +223,10 @@ public partial class SettingsWindow : Window
         if (selectedConnection is null) return;
         try
         {
-            var connected = await cloud.IsConnectedAsync(selectedConnection.Provider);
+            var connection = selectedConnection;
+            var connected = await cloud.IsConnectedAsync(connection.Provider);
+            // Another app selected meanwhile refreshes itself; this answer belongs to the old one.
+            if (connection != selectedConnection) return;
             selectedConnection.Enabled = connected;
             selectedConnection.LastStatus = connected
                 ? QalLocalization.T("Connected", "Conectado")
@@ -251,7 +254,9 @@ public partial class SettingsWindow : Window
     {
         if (selectedConnection is null) return;
         DestinationStatus.Text = QalLocalization.T("Loading destinations…", "Carregando destinos…");
-        var options = await cloud.GetDestinationsAsync(selectedConnection.Provider);
+        var connection = selectedConnection;
+        var options = await cloud.GetDestinationsAsync(connection.Provider);
+        if (connection != selectedConnection) return;
         DestinationBox.ItemsSource = options;
         // A destination saved earlier is kept if the server still offers it. When exactly one
         // option exists, it is picked automatically. Either assignment raises

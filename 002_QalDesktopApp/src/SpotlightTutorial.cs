@@ -83,8 +83,8 @@ internal sealed class SpotlightTutorial
             var left=Math.Max(7,p.X-8);
             var top=Math.Max(7,p.Y-8);
             // Width and height are clipped so the spotlight never runs past the right or bottom
-            // edge minus 7 px.
-            var rect=new Rect(left,top,Math.Min(step.Target.ActualWidth+16,host.ActualWidth-left-7),Math.Min(step.Target.ActualHeight+16,host.ActualHeight-top-7));
+            // edge minus 7 px, down to zero when the target starts beyond that edge.
+            var rect=new Rect(left,top,Math.Max(0,Math.Min(step.Target.ActualWidth+16,host.ActualWidth-left-7)),Math.Max(0,Math.Min(step.Target.ActualHeight+16,host.ActualHeight-top-7)));
             // Dims the whole host except a rounded hole over the target.
             mask.Data=new CombinedGeometry(GeometryCombineMode.Exclude,new RectangleGeometry(new(0,0,host.ActualWidth,host.ActualHeight)),new RectangleGeometry(rect,12,12));
             focus.Margin=new(rect.Left,rect.Top,0,0); focus.Width=rect.Width; focus.Height=rect.Height; focus.HorizontalAlignment=HorizontalAlignment.Left; focus.VerticalAlignment=VerticalAlignment.Top;
