@@ -39,7 +39,7 @@ public partial class SettingsWindow : Window
         oauthPollTimer.Tick += OauthPollTimer_Tick;
         EmailBox.Text = settings.AccountEmail;
         SelectComboTag(UiLanguageBox, settings.UiLanguage);
-        SelectComboTag(LanguageBox, settings.SpeechLanguage);
+        SelectComboTag(SpeechLanguageBox, settings.SpeechLanguage);
         KeepRecordingsBox.IsChecked = settings.KeepVoiceRecordings;
         ConnectionKindBox.ItemsSource = settings.Connections.Select(item => item.Kind);
         // Selecting the first app raises ConnectionKindBox_SelectionChanged during construction,
@@ -350,7 +350,7 @@ public partial class SettingsWindow : Window
     {
         // Fall back to English when nothing is selected or an item has no tag.
         settings.UiLanguage = (UiLanguageBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "en";
-        settings.SpeechLanguage = (LanguageBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "en-US";
+        settings.SpeechLanguage = (SpeechLanguageBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "en-US";
         settings.KeepVoiceRecordings = KeepRecordingsBox.IsChecked == true;
         store.Save(settings);
         QalLocalization.CurrentLanguage = settings.UiLanguage;
