@@ -65,8 +65,7 @@ namespace QalDesktop.App
         private void Render()
         {
             if (report is null) return;
-            var text = CurrentText();
-            ReportText.Text = text;
+            ReportText.Text = CurrentText();
             EvidenceText.Text = evidenceText;
             EvidenceImage.Source = evidenceImage;
             SmartCropImage.Source = smartCrop;
